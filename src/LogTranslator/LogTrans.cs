@@ -172,6 +172,9 @@ namespace Velvavex.LogTranslator
 			// Load ASC/3 consolidator/decoder object from file.
 			Asc3LogConsolidator log = new Asc3LogConsolidator(file);
 
+			// Merge the events of each signal once, before any output reads them.
+			log.ConsolidateLogs();
+
 			// By default: no database
 			Asc3DbOutput db = null;
 
@@ -249,7 +252,7 @@ namespace Velvavex.LogTranslator
                             if (File.Exists(archiveFileName))
                                 File.Delete(archiveFileName);
 
-                            File.Move(options.InputLogDirectory + Path.DirectorySeparatorChar + rd.FileName, archiveFileName);
+                            File.Move(Path.GetDirectoryName(Path.GetFullPath(file)) + Path.DirectorySeparatorChar + rd.FileName, archiveFileName);
 
                             // Remember archive
                             localFilesArchived.Add(rd.FileName);

@@ -19,6 +19,63 @@ namespace Velvavex.LogTranslator
    };
 
    /// <summary>
+   /// The event codes of the log's event records, counted from 1; 0 is a phase's off state, and
+   /// codes up to 63 without a name are kept as numbers.
+   /// </summary>
+   public enum Asc3EventType
+   {
+      PhaseGreen = 1,
+      PhaseYellow,
+      PhaseRedClear,
+      PedOff,
+      PedWalk,
+      PedClear,
+      DetectorOff,
+      DetectorOn,
+      OverlapOff,
+      OverlapGreen,
+      OverlapGreenExt,
+      OverlapYellow,
+      OverlapRedClear,
+      PreemptActive,
+      PreemptOff,
+      PhaseHoldApplied,
+      PhaseHoldReleased,
+      PedCallOnPhase,
+      PedCallCleared,
+      CoordCycleStateChange,
+      Split1Change,
+      Split2Change,
+      Split3Change,
+      Split4Change,
+      Split5Change,
+      Split6Change,
+      Split7Change,
+      Split8Change,
+      Split9Change,
+      Split10Change,
+      Split11Change,
+      Split12Change,
+      Split13Change,
+      Split14Change,
+      Split15Change,
+      Split16Change,
+      PowerOn,
+      PowerOff
+   };
+
+   /// <summary>
+   /// One decoded event: its time, its code and its parameter (a phase, detector, overlap or
+   /// other number, depending on the code).
+   /// </summary>
+   public class Asc3EventEntry
+   {
+      public DateTime Timestamp { get; set; }
+      public Asc3EventType Event { get; set; }
+      public byte Param { get; set; }
+   }
+
+   /// <summary>
    /// Four packed bytes per entry, read in field order from the log.
    /// </summary>
    [StructLayout(LayoutKind.Sequential, Pack = 1)]
