@@ -53,8 +53,8 @@ def env_change(kind, new, old):
 class Reader:
     """Reads the little-endian fields of a message body."""
 
-    def __init__(self, data, pos=0):
-        self.data, self.pos = data, pos
+    def __init__(self, data):
+        self.data, self.pos = data, 0
 
     def take(self, size):
         chunk = self.data[self.pos:self.pos + size]
@@ -126,15 +126,15 @@ class TdsHandler(socketserver.BaseRequestHandler):
 
     def receive(self):
         """Returns (type, body) of the next message, joined from its packets, or None at the end."""
-        body, kind = b"", None
+        body = b""
         while True:
             header = self.read_exact(8)
-            if header is None:
+            data = header and self.read_exact(struct.unpack(">H", header[2:4])[0] - 8)
+            if data is None:
                 return None
-            kind, status, length = header[0], header[1], struct.unpack(">H", header[2:4])[0]
-            body += self.read_exact(length - 8) or b""
-            if status & 0x01:
-                return kind, body
+            body += data
+            if header[1] & 0x01:
+                return header[0], body
 
     def read_exact(self, size):
         data = b""
