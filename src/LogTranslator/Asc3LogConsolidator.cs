@@ -97,9 +97,11 @@ namespace Velvavex.LogTranslator
             // Every group must be counted before any work is queued, so the last worker can tell
             // that it is the last.
             ctrlCnt = rawGrouped.Count();
-            // Cleared so a second consolidation waits for its own workers and not for a signal
-            // left over from an earlier run.
+            // Cleared so a second consolidation waits for its own workers and reports its own
+            // failure, not a signal, count or error left over from an earlier run.
             mergeWaitHdl.Reset();
+            currentCtrlCnt = 0;
+            mergeEvtsEx = null;
             foreach (IGrouping<string, Asc3LogData> group in rawGrouped)
             {
                 List<Asc3LogData> events = new List<Asc3LogData>(group);
@@ -176,12 +178,13 @@ namespace Velvavex.LogTranslator
 
         private void DoLoadFile(object obj)
         {
-            if (obj == null)
-                return;
-
-            String file = obj.ToString();
+            String file = Convert.ToString(obj);
             try
             {
+                // A null name is skipped, and still counted in the finally block.
+                if (obj == null)
+                    return;
+
                 if (File.Exists(file))
                 {
                     FileInfo info = new FileInfo(file);

@@ -439,9 +439,9 @@ namespace Velvavex.LogTranslator
         /// <returns></returns>
         public static DateTime GetFileDateTime(string fileName)
         {
-            // The name is split on underscores: fields 2 to 4 are year, month and day, and field 5
-            // starts with HHmm. "a_b_2008_05_28_1430.DAT" gives 2008-05-28 14:30:00.
-            string[] split = fileName.Split('_');
+            // The name, without its folder, is split on underscores: fields 2 to 4 are year, month
+            // and day, and field 5 starts with HHmm. "a_b_2008_05_28_1430.DAT" gives 2008-05-28 14:30:00.
+            string[] split = System.IO.Path.GetFileName(fileName).Split('_');
 
             int year = int.Parse(split[2]);
             int month = int.Parse(split[3]);

@@ -72,7 +72,8 @@ namespace Velvavex.LogTranslator.Tests
         [Fact]
         public void DirWithStartAndEndTranslatesOnlyFilesInRange()
         {
-            string dir = Logs.NewFolder();
+            // The folder's own underscore must not shift the fields read from the file name
+            string dir = Directory.CreateDirectory(Path.Combine(Logs.NewFolder(), "site_logs")).FullName;
             string outDir = Logs.NewFolder();
             foreach (string name in new[] { "ASC3_1_2026_12_14_0800.DAT", "ASC3_1_2026_12_14_0900.DAT", "ASC3_1_2026_12_15_0900.DAT" })
                 Logs.WriteDat(dir, name, "00:00:0", null, 1, 2, 0);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using Velvavex.Utilities;
 using Xunit;
 
@@ -89,6 +90,30 @@ namespace Velvavex.LogTranslator.Tests
                 new[] { Asc3EventType.PowerOn, Asc3EventType.PhaseGreen },
                 consolidator.SignalEventLookup["sig-a"].Select(e => e.Event));
             Assert.Single(seed);
+        }
+
+        [Fact]
+        public void SecondConsolidationWaitsForEverySignal()
+        {
+            Asc3LogData[] logs = Enumerable.Range(0, 32)
+                .Select(i => Log("sig-" + i, Start, Enumerable.Range(0, 2000).Select(s => Evt(s, Asc3EventType.PhaseGreen)).ToArray()))
+                .ToArray();
+            Asc3LogConsolidator consolidator = new Asc3LogConsolidator(logs);
+            consolidator.ConsolidateLogs();
+
+            consolidator.ConsolidateLogs(new Dictionary<string, List<Asc3EventEntry>>());
+
+            Assert.Equal(32, consolidator.SignalEventLookup.Count);
+            Assert.All(consolidator.SignalEventLookup.Values, evts => Assert.Equal(2000, evts.Count));
+        }
+
+        [Fact]
+        public void NullFileNameIsSkippedWithoutHanging()
+        {
+            Task<Asc3LogConsolidator> load = Task.Run(() => new Asc3LogConsolidator((string)null));
+
+            Assert.True(load.Wait(TimeSpan.FromSeconds(10)));
+            Assert.Empty(load.Result.RawData);
         }
 
         [Fact]
