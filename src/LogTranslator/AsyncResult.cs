@@ -18,27 +18,27 @@ namespace Velvavex.LogTranslator
         private object asyncState;
         private bool completedSync;
         private bool isComplete;
-        private WaitHandle hwdl;
+        private WaitHandle waitHdl;
         private AsyncCallback callback;
 
         #endregion
 
         private AsyncResult() { }
 
-        public AsyncResult(WaitHandle waitHwdl, AsyncCallback cb)
+        public AsyncResult(WaitHandle waitHdl, AsyncCallback cb)
         {
-            hwdl = waitHwdl;
+            this.waitHdl = waitHdl;
             callback = cb;
         }
 
-        public AsyncResult(WaitHandle waitHwdl, AsyncCallback cb, object state) 
-            : this(waitHwdl, cb)
+        public AsyncResult(WaitHandle waitHdl, AsyncCallback cb, object state) 
+            : this(waitHdl, cb)
         {
             asyncState = state;
         }
 
-        public AsyncResult(WaitHandle waitHwdl, AsyncCallback cb, object state, bool isComplete, bool completedSync)
-            : this(waitHwdl, cb, state)
+        public AsyncResult(WaitHandle waitHdl, AsyncCallback cb, object state, bool isComplete, bool completedSync)
+            : this(waitHdl, cb, state)
         {
             this.isComplete = isComplete;
             this.completedSync = completedSync;
@@ -54,7 +54,7 @@ namespace Velvavex.LogTranslator
 
         public WaitHandle AsyncWaitHandle
         {
-            get { return hwdl; }
+            get { return waitHdl; }
         }
 
         public bool CompletedSynchronously
@@ -83,7 +83,7 @@ namespace Velvavex.LogTranslator
         {
             isComplete = true;
 
-            AutoResetEvent resetEvt = hwdl as AutoResetEvent;
+            AutoResetEvent resetEvt = waitHdl as AutoResetEvent;
             if (resetEvt != null)
             {
                 resetEvt.Set();
@@ -92,7 +92,7 @@ namespace Velvavex.LogTranslator
             {
                 // A handle that is neither kind of event is never signaled here, so waiters must
                 // depend on the callback instead.
-                ManualResetEvent manualEvt = hwdl as ManualResetEvent;
+                ManualResetEvent manualEvt = waitHdl as ManualResetEvent;
                 if (manualEvt != null)
                     manualEvt.Set();
             }

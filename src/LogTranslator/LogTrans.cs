@@ -287,9 +287,9 @@ namespace Velvavex.LogTranslator
 					{
 						// The newest log of each signal (by LogStart) is never deleted. With 3
 						// logs, the 2 oldest are deleted; with 1 log, none.
-						var files = ipRem.Take(ipRem.Count() - 1);
+						var oldLogs = ipRem.Take(ipRem.Count() - 1);
 
-						foreach (Asc3LogData rd in files)
+						foreach (Asc3LogData rd in oldLogs)
 						{
 							// Without archiving, every log but the newest is deleted. With
 							// archiving, only the logs archived in this run are deleted.

@@ -144,16 +144,12 @@ namespace Velvavex.LogTranslator
 
 			foreach (string arg in args)
 			{
-				// local variables
-				string s, s1 = string.Empty; 
-				int i; 
-
-				// process the data
-				s = arg; 
-				s1 = ""; 
+				// Option name and value
+				string value = arg;
+				string name = "";
 				// Only the first colon separates name from value, so later colons stay in the
 				// value: "/dir:C:\logs" gives name "dir" and value "C:\logs".
-				i = s.IndexOf(':');
+				int colonIndex = value.IndexOf(':');
 
                 // One argument without a leading slash rejects the whole command line.
                 if (arg.StartsWith("/") == false)
@@ -161,82 +157,82 @@ namespace Velvavex.LogTranslator
 
 				// A colon right after the slash, as in "/:x", gives an empty name, which matches
 				// no option and is rejected below.
-				if (i > 0) 
+				if (colonIndex > 0) 
 				{ 
-					s1 = s.Substring(1, i - 1); 
-					s = s.Substring(i + 1, s.Length - i - 1);
+					name = value.Substring(1, colonIndex - 1); 
+					value = value.Substring(colonIndex + 1, value.Length - colonIndex - 1);
 				}
 				else 
 				{
 					// An option without a colon, such as "/purge", has an empty value.
-					s1 = s.Remove(0, 1);
-					s = "";
+					name = value.Remove(0, 1);
+					value = "";
 				}
 
                 // Names are matched case-insensitively. A repeated option overwrites the earlier
                 // value.
-                if (string.Equals(s1, "log", StringComparison.InvariantCultureIgnoreCase))
+                if (string.Equals(name, "log", StringComparison.InvariantCultureIgnoreCase))
                 {
                     // Use log file
-                    s = s.Replace("\"", "");
+                    value = value.Replace("\"", "");
                     // Quotes are removed only from path and date values; server, database, user,
                     // password and connection string values are kept exactly as typed.
-                    this.InputLogFile = s;
+                    this.InputLogFile = value;
 
                 }
-                else if (string.Equals(s1, "dir", StringComparison.InvariantCultureIgnoreCase))
+                else if (string.Equals(name, "dir", StringComparison.InvariantCultureIgnoreCase))
                 {
                     // Directory
-                    s = s.Replace("\"", "");
-                    this.InputLogDirectory = s;
+                    value = value.Replace("\"", "");
+                    this.InputLogDirectory = value;
                 }
-                else if (string.Equals(s1, "start", StringComparison.InvariantCultureIgnoreCase))
+                else if (string.Equals(name, "start", StringComparison.InvariantCultureIgnoreCase))
                 {
                     // Starting date/time
-                    this.InputStartStr = s.Replace("\"", "");
+                    this.InputStartStr = value.Replace("\"", "");
                 }
-                else if (string.Equals(s1, "end", StringComparison.InvariantCultureIgnoreCase))
+                else if (string.Equals(name, "end", StringComparison.InvariantCultureIgnoreCase))
                 {
                     // Ending date/time
-                    this.InputEndStr = s.Replace("\"", "");
+                    this.InputEndStr = value.Replace("\"", "");
                 }
-                else if (string.Equals(s1, "outdir", StringComparison.InvariantCultureIgnoreCase))
+                else if (string.Equals(name, "outdir", StringComparison.InvariantCultureIgnoreCase))
                 {
                     // Output directory
-                    s = s.Replace("\"", "");
-                    this.OutputDirectory = s;
+                    value = value.Replace("\"", "");
+                    this.OutputDirectory = value;
                 }
-                else if (string.Equals(s1, "server", StringComparison.InvariantCultureIgnoreCase))
+                else if (string.Equals(name, "server", StringComparison.InvariantCultureIgnoreCase))
                 {
                     // Database server
-                    this.ServerName = s;
+                    this.ServerName = value;
                 }
-                else if (string.Equals(s1, "database", StringComparison.InvariantCultureIgnoreCase))
+                else if (string.Equals(name, "database", StringComparison.InvariantCultureIgnoreCase))
                 {
                     // Database
-                    this.Database = s;
+                    this.Database = value;
                 }
-                else if (string.Equals(s1, "user", StringComparison.InvariantCultureIgnoreCase))
+                else if (string.Equals(name, "user", StringComparison.InvariantCultureIgnoreCase))
                 {
                     // User name for database
-                    this.UserName = s;
+                    this.UserName = value;
                 }
-                else if (string.Equals(s1, "password", StringComparison.InvariantCultureIgnoreCase))
+                else if (string.Equals(name, "password", StringComparison.InvariantCultureIgnoreCase))
                 {
                     // Password for database
-                    this.Password = s;
+                    this.Password = value;
                 }
-                else if (string.Equals(s1, "conn", StringComparison.InvariantCultureIgnoreCase))
+                else if (string.Equals(name, "conn", StringComparison.InvariantCultureIgnoreCase))
                 {
                     // Database connection string
-                    this.ConnectionStr = s;
+                    this.ConnectionStr = value;
                 }
-                else if (string.Equals(s1, "archive", StringComparison.InvariantCultureIgnoreCase))
+                else if (string.Equals(name, "archive", StringComparison.InvariantCultureIgnoreCase))
                 {
                     // Archive decoded log file
-                    this.ArchiveDatFiles = s;
+                    this.ArchiveDatFiles = value;
                 }
-                else if (string.Equals(s1, "purge", StringComparison.InvariantCultureIgnoreCase))
+                else if (string.Equals(name, "purge", StringComparison.InvariantCultureIgnoreCase))
                 {
                     // Purge controller logs
                     this.PurgeLogsOnController = true;

@@ -118,6 +118,6 @@ namespace Velvavex.LogTranslator
       [MarshalAs(UnmanagedType.ByValArray, SizeConst = 16)]
       public UInt16[] Splits;
       public byte CoordCycleState;
-      public byte goo;
+      public byte Reserved;
    };
 }

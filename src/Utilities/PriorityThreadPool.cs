@@ -107,8 +107,8 @@ namespace Velvavex.Utilities
 				{
 					foreach(object o in _waitingCallbacks)
 					{
-						WaitingCallback C = (WaitingCallback)o;
-						C.Dispose();
+						WaitingCallback waiting = (WaitingCallback)o;
+						waiting.Dispose();
 					}
 				}
 				catch
