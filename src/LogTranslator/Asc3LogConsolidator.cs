@@ -244,19 +244,16 @@ namespace Velvavex.LogTranslator
 
                 for (int i = 0; i < events.Count; i++)
                 {
-                    List<Asc3EventEntry> consolidated = new List<Asc3EventEntry>();
-
                     Asc3LogData log = events[i];
                     Asc3EventEntry[] evtsRaw = log.GetEvents();
-                    List<Asc3EventEntry> evtMerger = evtsRaw.ToList<Asc3EventEntry>();
+                    List<Asc3EventEntry> evtMerger = evtsRaw.ToList();
                     // Events are sorted within each log only. Because the logs arrive ordered by
                     // start time, the combined list is in order only when logs do not overlap.
                     MergeSort(evtMerger, new CompareWrappedDateTime(), 0, evtMerger.Count - 1, new Asc3EventEntry[evtMerger.Count]);
-                    consolidated.AddRange(evtMerger);
 
                     lock (signalEventLookup)
                     {
-                        signalEventLookup[log.SignalId].AddRange(consolidated);
+                        signalEventLookup[log.SignalId].AddRange(evtMerger);
                     }
                 }
 
@@ -287,7 +284,7 @@ namespace Velvavex.LogTranslator
         {
             // Param is 1-based, so array slot 0 maps to param 1.
             byte param = (byte)(index + 1);
-            Asc3EventEntry lastEvt = GetLastState((Asc3EventType)initialStates[index], param, sig);
+            Asc3EventEntry lastEvt = GetLastState(initialStates[index], param, sig);
             // An entry is made only when the most recent matching state differs or none exists.
             // Otherwise null means the state is already current.
             if (lastEvt == null || lastEvt.Event != initialStates[index])

@@ -238,8 +238,7 @@ namespace Velvavex.LogTranslator
 
         private static DateTime ParseLogDateTime(string time, string fileName)
         {
-            string replaced = fileName;
-            string[] values = replaced.Split(new char[] { '_' });
+            string[] values = fileName.Split(new char[] { '_' });
             // The file name is split on '_', with the year in field 2, month in 3, day in 4, and
             // the hour in the first two characters of field 5.
             int month = Convert.ToInt32(values[3]);
@@ -255,8 +254,7 @@ namespace Velvavex.LogTranslator
             // This uses the year, month, day, hour, minute, second, millisecond overload, so the
             // header's three parts become minute, second and tenths. For example, "12:34:5" with
             // file hour 8 gives 08:12:34.500.
-            DateTime logDateTime = new DateTime(year, month, day, fileHour, hr, min, sec * 100);
-            return logDateTime;
+            return new DateTime(year, month, day, fileHour, hr, min, sec * 100);
         }
 
         private static List<byte> ParsePhasesInUse(string phasesStr)

@@ -408,7 +408,7 @@ namespace Velvavex.LogTranslator
 				this.connBuilder.DataSource = this.ServerName;
 				this.connBuilder.InitialCatalog = this.Database;
 				// SQL login and integrated security are mutually exclusive here.
-				this.connBuilder.IntegratedSecurity = isUseDatabaseCreds ? false : true;
+				this.connBuilder.IntegratedSecurity = !isUseDatabaseCreds;
 				
 				if (isUseDatabaseCreds)
 				{
@@ -444,8 +444,8 @@ namespace Velvavex.LogTranslator
             int day = int.Parse(split[4]);
             // Seconds are always zero. Too few fields, non-numeric text or an invalid date throws,
             // and callers treat that as an unreadable name.
-            int hour = int.Parse((split[5]).Substring(0, 2));
-            int minute = int.Parse((split[5]).Substring(2, 2));
+            int hour = int.Parse(split[5].Substring(0, 2));
+            int minute = int.Parse(split[5].Substring(2, 2));
 
             return new DateTime(year, month, day, hour, minute, 0);
             
