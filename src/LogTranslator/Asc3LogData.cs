@@ -158,7 +158,7 @@ namespace Velvavex.LogTranslator
                         initialStates.PhaseMaxOut = ByteOperations.ByteSwap(initialStates.PhaseMaxOut);
                         initialStates.PhaseForceOff = ByteOperations.ByteSwap(initialStates.PhaseForceOff);
                         initialStates.Offset = ByteOperations.ByteSwap(initialStates.Offset);
-                        for (int i = 0; i < 16; i++)
+                        for (int i = 0; i < MaxPhases; i++)
                             initialStates.Splits[i] = ByteOperations.ByteSwap(initialStates.Splits[i]);
 
                         //Loop through the remaining bytes in the data array and parse out each event record
